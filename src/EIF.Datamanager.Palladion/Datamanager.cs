@@ -245,6 +245,7 @@ namespace torneTec.EIF.Datamanager.Palladion
         IDataAccessor<string> entityTypeName = dataKernel.DataAspect.GetDataAccessor<string>("EntityTypeName");
         dataManagement = DataManagement.Create(dataKernel, entityTypeName.GetValue);
         dataManagement = dataManagement.GetAccessWithGroups(1);
+        dataManagement.TransactionAspect.UndoStack = new ForwardBackwardExt<IUndoRedo>(100);
         configLoader = XmlConfigurationLoader.Create(dataManagement, entityTypeName.GetValue);
       }
 
