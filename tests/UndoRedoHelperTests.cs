@@ -1,6 +1,7 @@
 namespace torneTec.EIF.Datamanager.Palladion.Tests
 {
   using System;
+  using System.Threading;
   using System.Windows.Forms;
 
   using TorneTec.Hbc.Data;
@@ -68,6 +69,12 @@ namespace torneTec.EIF.Datamanager.Palladion.Tests
       Host.Helper.ClearRedo(position);
       Assert.Equal("P13", Host.NameOfFirstPump(programState.CurrentAccessInstance));
       AssertHistory(programState, position, 0);
+
+      Host.Helper.ClearUndo();
+      Thread rollBack = new Thread(() => Host.Helper.PerformUndoClearRedo(position)) { IsBackground = true };
+      rollBack.Start();
+      Assert.True(rollBack.Join(TimeSpan.FromSeconds(10)));
+      Assert.Equal("P13", Host.NameOfFirstPump(programState.CurrentAccessInstance));
 
       Access dataKernel;
       Access dataManagement;

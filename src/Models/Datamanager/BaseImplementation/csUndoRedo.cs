@@ -119,9 +119,12 @@ namespace torneTec.EIF.Datamanager.Palladion
             IForwardBackwardExt<IUndoRedo> fB = (IForwardBackwardExt<IUndoRedo>)programState.GetUndoStack(DataManager);
             if (fB == null) return;
 
-            while (oldPosition != fB.BackwardCount)
+            while (oldPosition < fB.BackwardCount)
             {
+                int backwardCount = fB.BackwardCount;
                 this.DoUndo(fB);
+                if (fB.BackwardCount == backwardCount)
+                    break;
             }
             fB.ClearRedo();
         }
