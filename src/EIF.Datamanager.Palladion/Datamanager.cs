@@ -333,8 +333,7 @@ namespace torneTec.EIF.Datamanager.Palladion
 
         foreach (XmlNode node in xmlDoc.SelectNodes("//torneTec/EIF/BaseEntity"))
         {
-          string testValue = node.InnerText;
-          entitiesList.Add(dataKernel.DataAspect.GetRelationAccessor(testValue + "Entities"));
+          entitiesList.Add(dataKernel.DataAspect.GetRelationAccessor(node.InnerText + "Entities"));
         }
       }
 
