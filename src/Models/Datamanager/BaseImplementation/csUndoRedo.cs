@@ -44,10 +44,10 @@ namespace torneTec.EIF.Datamanager.Palladion
         {
             IForwardBackwardExt<IUndoRedo> currentForwardBackward = null;
 
-            ToolStripItem toolStripItem1 = (ToolStripItem)undoControl;
-            toolStripItem1.Click += delegate(Object i, EventArgs v) { DoUndo(currentForwardBackward); };
-            ToolStripItem toolStripItem2 = (ToolStripItem)redoControl;
-            toolStripItem2.Click += delegate(Object i, EventArgs v) { DoRedo(currentForwardBackward); };
+            ToolStripItem undoItem = (ToolStripItem)undoControl;
+            undoItem.Click += delegate(Object i, EventArgs v) { DoUndo(currentForwardBackward); };
+            ToolStripItem redoItem = (ToolStripItem)redoControl;
+            redoItem.Click += delegate(Object i, EventArgs v) { DoRedo(currentForwardBackward); };
 
             VoidFunctor<Object, ForwardBackwardChangedEventArgs<IUndoRedo>> fBEH
                 = delegate(Object sender, ForwardBackwardChangedEventArgs<IUndoRedo> eA)
@@ -71,13 +71,11 @@ namespace torneTec.EIF.Datamanager.Palladion
                 }
                 if (disableControlEnable == false)
                 {
-                    ToolStripItem x = (ToolStripItem)undoControl;
-                    x.Enabled = undoEnabled;
-                    x.ToolTipText = undoTt;
+                    undoItem.Enabled = undoEnabled;
+                    undoItem.ToolTipText = undoTt;
 
-                    ToolStripItem y = (ToolStripItem)redoControl;
-                    y.Enabled = redoEnabled;
-                    y.ToolTipText = redoTt;
+                    redoItem.Enabled = redoEnabled;
+                    redoItem.ToolTipText = redoTt;
                 }
             };
 
