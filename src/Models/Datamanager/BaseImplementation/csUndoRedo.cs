@@ -319,8 +319,8 @@ namespace torneTec.EIF.Datamanager.Palladion
         {
             lock (this)
             {
-                int newElementCount = this.currentIndex + this.ForwardCount;
-                for (int i = currentIndex; i < newElementCount; i++)
+                int forwardEndIndex = this.currentIndex + this.ForwardCount;
+                for (int i = currentIndex; i < forwardEndIndex; i++)
                 {
                     SetElement(i, default(T));
                     this.elementCount--;
